@@ -44,6 +44,7 @@ CONF
 nginx -c "$run/nginx.conf" &
 for i in $(seq 120); do
     curl -sf -o /dev/null "http://127.0.0.1:8080/ExcelHandler.ashx" && break
+    [ "$i" -lt 120 ] || { echo "The site did not answer within 120 s" >&2; exit 1; }
     sleep 1
 done
 echo "Site up on http://127.0.0.1:8080/"
