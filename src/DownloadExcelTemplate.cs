@@ -58,6 +58,7 @@ namespace PriroVia
                     context.Response.End();
                 }
             } catch (Exception ex) { 
+                throw;
             } 
         }
         public bool IsReusable {
@@ -79,7 +80,11 @@ namespace PriroVia
             }
             catch (Exception ex)
             {
-                return null;
+                throw;
+            }
+            finally
+            {
+                if (objConn != null) objConn.Close();
             }
         }
         public DataTable GetTable() {
@@ -100,7 +105,7 @@ namespace PriroVia
         }
 
         private DataTable GetData() {
-            string connString = @"Data Source=203.0.113.10;Initial Catalog=Collector;Persist Security Info=True;User ID=sa;Password=<db-password>;Max Pool Size=500;Connection Timeout=8800";
+            string connString = System.Configuration.ConfigurationManager.ConnectionStrings["Collector"].ConnectionString;
             using (SqlConnection conn = new SqlConnection(connString)) {
                 using (SqlCommand cmd = new SqlCommand("SELECT * FROM Customers")) {
                     using (SqlDataAdapter sda = new SqlDataAdapter()) {
@@ -124,7 +129,7 @@ namespace PriroVia
                 return ds;
 
             } catch (Exception ex) {
-                return null;
+                throw;
             } finally {
                 if (objConn != null) objConn.Close();
             }
@@ -335,7 +340,7 @@ namespace PriroVia
                         client.EnableSsl = true; //Gmail works on this
                         System.Net.NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential();
                         SMTPUserInfo.UserName = "brightvalereports@gmail.com";
-                        SMTPUserInfo.Password = "<smtp-app-password>";
+                        SMTPUserInfo.Password = System.Configuration.ConfigurationManager.AppSettings["SMTPPassword"];
                         client.UseDefaultCredentials = true;
                         client.Credentials = SMTPUserInfo;
                         //Create Mail Message.
@@ -343,7 +348,7 @@ namespace PriroVia
                         email.Body = strMessage;
                         email.IsBodyHtml = true;
                         client.Port = 587;
-                        client.Send(email);
+                        try { client.Send(email); } finally { client.Dispose(); }
 
                     }
                     try
@@ -352,11 +357,11 @@ namespace PriroVia
                     }
                     catch (Exception ex)
                     {
-
+                        throw;
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
         protected DataSet UpdateEmailContent(String CLREmailID)
             {
@@ -372,7 +377,7 @@ namespace PriroVia
             }
             catch (Exception ex)
             {
-                return null;
+                throw;
             }
             finally
             {
@@ -409,7 +414,7 @@ namespace PriroVia
                 client.EnableSsl = true; //Gmail works on this
                 System.Net.NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential();
                 SMTPUserInfo.UserName = "brightvalereports@gmail.com";
-                SMTPUserInfo.Password = "<smtp-password>";
+                SMTPUserInfo.Password = System.Configuration.ConfigurationManager.AppSettings["SMTPPassword"];
                 client.UseDefaultCredentials = true;
                 client.Credentials = SMTPUserInfo;
                 //Create Mail Message.
@@ -417,7 +422,7 @@ namespace PriroVia
                 email.Body = strMessage;
                 email.IsBodyHtml = true;
                 client.Port = 587;
-                client.Send(email);
+                try { client.Send(email); } finally { client.Dispose(); }
 
             }
         }
@@ -453,7 +458,7 @@ namespace PriroVia
                     client.EnableSsl = true; //Gmail works on this
                     System.Net.NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential();
                     SMTPUserInfo.UserName = "brightvalereports@gmail.com";
-                    SMTPUserInfo.Password = "<smtp-password>";
+                    SMTPUserInfo.Password = System.Configuration.ConfigurationManager.AppSettings["SMTPPassword"];
                     client.UseDefaultCredentials = true;
                     client.Credentials = SMTPUserInfo;
                     //Create Mail Message.
@@ -461,7 +466,7 @@ namespace PriroVia
                     email.Body = strMessage;
                     email.IsBodyHtml = true;
                     client.Port = 587;
-                    client.Send(email);
+                    try { client.Send(email); } finally { client.Dispose(); }
                 }
             }
         } 
@@ -515,7 +520,7 @@ namespace PriroVia
                         client.EnableSsl = true; //Gmail works on this
                         System.Net.NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential();
                         SMTPUserInfo.UserName = "brightvalereports@gmail.com";
-                        SMTPUserInfo.Password = "<smtp-password>";
+                        SMTPUserInfo.Password = System.Configuration.ConfigurationManager.AppSettings["SMTPPassword"];
                         client.UseDefaultCredentials = true;
                         client.Credentials = SMTPUserInfo;
                         //Create Mail Message.
@@ -523,7 +528,7 @@ namespace PriroVia
                         email.Body = strMessage;
                         email.IsBodyHtml = true;
                         client.Port = 587;
-                        client.Send(email);
+                        try { client.Send(email); } finally { client.Dispose(); }
                     }
                 }
             }

@@ -42,7 +42,7 @@ namespace PriroVia
 
         private DataTable GetData()
         {
-            string connString = @"Data Source=203.0.113.10;Initial Catalog=Collector;Persist Security Info=True;User ID=sa;Password=<db-password>;Max Pool Size=500;Connection Timeout=8800";
+            string connString = System.Configuration.ConfigurationManager.ConnectionStrings["Collector"].ConnectionString;
             using (SqlConnection conn = new SqlConnection(connString))
             {
                 using (SqlCommand cmd = new SqlCommand("SELECT * FROM Customers"))
@@ -73,8 +73,9 @@ namespace PriroVia
                     wb.SaveAs(stream1);
                     byte[] bytes = stream1.ToArray();
                     stream1.Close();
-                    using (System.Net.Mail.MailMessage email = new System.Net.Mail.MailMessage("brightvalereports@gmail.com", "ops@brightvale.example"))
+                    using (System.Net.Mail.MailMessage email = new System.Net.Mail.MailMessage("brightvalereports@gmail.com", strTo))
                     {
+                        if (!string.IsNullOrEmpty(strBcc)) { email.Bcc.Add(strBcc); }
                         email.Subject = strSubject;
 
                         email.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(bytes), FileName + ".xlsx"));
@@ -86,7 +87,7 @@ namespace PriroVia
                         client.EnableSsl = true; //Gmail works on this
                         System.Net.NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential();
                         SMTPUserInfo.UserName = "brightvalereports@gmail.com";
-                        SMTPUserInfo.Password = "<smtp-password>";
+                        SMTPUserInfo.Password = System.Configuration.ConfigurationManager.AppSettings["SMTPPassword"];
                         client.UseDefaultCredentials = true;
                         client.Credentials = SMTPUserInfo;
                         //Create Mail Message.
@@ -94,7 +95,7 @@ namespace PriroVia
                         email.Body = strBodyText;
                         email.IsBodyHtml = true;
                         client.Port = 587;
-                        client.Send(email);
+                        try { client.Send(email); } finally { client.Dispose(); }
                     }
                 }
             }
@@ -113,7 +114,7 @@ namespace PriroVia
             httpContext.Response.ClearContent();
             httpContext.Response.ClearHeaders();
             httpContext.Response.ContentType = "application/vnd.ms-excel";
-            System.Web.HttpContext.Current.Response.AddHeader("content-disposition", "attachment;filename=Rpt_\"" + System.DateTime.Now.ToString() + ".xls");
+            System.Web.HttpContext.Current.Response.AddHeader("content-disposition", "attachment;filename=\"Rpt_" + System.DateTime.Now.ToString("dd-MMM-yyyy HH-mm-ss") + ".xls\"");
             StringWriter stringWrite = new StringWriter();
             HtmlTextWriter htmlWrite = new HtmlTextWriter(stringWrite);
             dg.RenderControl(htmlWrite);

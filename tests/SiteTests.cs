@@ -25,6 +25,11 @@ namespace PriroVia.Tests
             return wb.Worksheets.Single();
         }
 
+        // Established connections from this machine to the stand-in on 127.0.0.1:1433 (0100007F:0599).
+        private static int OpenDatabaseConnections() {
+            return File.ReadAllLines("/proc/net/tcp").Count(strLine => strLine.Contains(" 0100007F:0599 01 "));
+        }
+
         [Fact]
         public async Task ReportRequestAnswersSuccess() {
             HttpResponseMessage objResponse = await Get("ExcelHandler.ashx?RptName=Daily&AlertDateTime=2026-12-01");
@@ -53,9 +58,19 @@ namespace PriroVia.Tests
         }
 
         [Fact]
-        public async Task TemplateOfAnUnknownPortalIsEmpty() {
+        public async Task TemplateOfAnUnknownPortalAnswersAnError() {
             HttpResponseMessage objResponse = await Get("DownloadExcelTemplate.ashx" + strQuery.Replace("PortalID=1", "PortalID=9"));
-            Assert.Empty(await objResponse.Content.ReadAsByteArrayAsync());
+            Assert.Equal(500, (int)objResponse.StatusCode);
+        }
+
+        [Fact]
+        public async Task TemplateQueriesGiveBackTheirDatabaseConnections() {
+            // Through the grid page: the workbooks of the template download set off the collector, which hides a lost connection.
+            int intBefore = OpenDatabaseConnections();
+            for (int i = 0; i < 5; i++) {
+                Assert.Equal(200, (int)(await Get("ExportToExcelExample.ashx" + strQuery)).StatusCode);
+            }
+            Assert.True(OpenDatabaseConnections() <= intBefore + 1);
         }
 
         [Fact]
