@@ -68,15 +68,12 @@ namespace PriroVia
         }
         public DataSet GetMarkUploadTemplate(string PortalID,string UserID,string ExamScheduleID,string ACDYearID,string TemplateType)
         {
-            String UpdStr = "";
-            DataSet dtRS = new DataSet();
-            System.Data.SqlClient.SqlConnection objConn = null;
+            SqlConnection objConn = null;
             try
             {
                 SqlHelper objSql = new SqlHelper();
                 objConn = objSql.OpenConnection(PortalID);
-                dtRS = objSql.ExecuteDataset(objConn, null, "[USP_SM_GetExamMarksUploadTemplate_N]", ExamScheduleID, TemplateType, ACDYearID, UserID);
-                return dtRS;
+                return objSql.ExecuteDataset(objConn, null, "[USP_SM_GetExamMarksUploadTemplate_N]", ExamScheduleID, TemplateType, ACDYearID, UserID);
             }
             catch (Exception ex)
             {
@@ -123,10 +120,8 @@ namespace PriroVia
             SqlConnection objConn = null;
             SqlHelper objSql = new SqlHelper();
             try {
-                DataSet ds = new DataSet();
                 objConn = objSql.OpenConnection("conn");
-                ds = objSql.ExecuteDataset(objConn, null, "[dbo].[usp_CLR_Email]", CLRRefID);
-                return ds;
+                return objSql.ExecuteDataset(objConn, null, "[dbo].[usp_CLR_Email]", CLRRefID);
 
             } catch (Exception ex) {
                 throw;
@@ -305,8 +300,7 @@ namespace PriroVia
                 string ExcelFileName = "Alerts_" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff");
                 String CLREmailID = "";
 
-                DataSet ds = new DataSet();
-                ds = GetReportForEmail(CLRRefID);
+                DataSet ds = GetReportForEmail(CLRRefID);
 
                 //Dataset for sending emails individually
                 To = "recipient@brightvale.example";
@@ -369,10 +363,8 @@ namespace PriroVia
             SqlHelper objSql = new SqlHelper();
             try
             {
-                DataSet ds = new DataSet();
                 objConn = objSql.OpenConnection("conn");
-                ds = objSql.ExecuteDataset(objConn, null, "[dbo].[usp_CLR_UpdateEmailContent]", CLREmailID,strHTMLContent,strJSONContent,strEmailSubject);
-                return ds;
+                return objSql.ExecuteDataset(objConn, null, "[dbo].[usp_CLR_UpdateEmailContent]", CLREmailID,strHTMLContent,strJSONContent,strEmailSubject);
 
             }
             catch (Exception ex)
@@ -393,8 +385,7 @@ namespace PriroVia
             string EmailMessage = "Alerts Report"; //E-mail Notify Message
             string ExcelFileName = "Alerts_" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff");
 
-            DataSet ds = new DataSet();
-            ds = GetReportForEmail(CLRRefID);
+            DataSet ds = GetReportForEmail(CLRRefID);
             string AlertDateTime = DateTime.Now.ToString("dd-MMM-yyyy");
             strMessage = GetReportBody_Testing1(UserName, ReportName, AlertDateTime);
             To = "recipient@brightvale.example";
@@ -436,8 +427,7 @@ namespace PriroVia
             string EmailMessage = "Alerts Report"; //E-mail Notify Message
             string ExcelFileName = "Alerts_" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff");
 
-            DataSet ds = new DataSet();
-            ds = GetReportForEmail(CLRRefID);
+            DataSet ds = GetReportForEmail(CLRRefID);
            
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++) {
                 string AlertDateTime = DateTime.Now.ToString("dd-MMM-yyyy");
@@ -481,8 +471,7 @@ namespace PriroVia
             string EmailMessage = "Alerts Report"; //E-mail Notify Message
             string ExcelFileName = "Alerts_" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff");
 
-            DataSet ds = new DataSet();
-            ds = GetReportForEmail(CLRRefID);
+            DataSet ds = GetReportForEmail(CLRRefID);
             DataTable dt = ds.Tables[1];
             if (ds.Tables[0].Rows.Count > 0)
             {
