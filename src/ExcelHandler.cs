@@ -68,11 +68,11 @@ namespace PriroVia
             using (XLWorkbook wb = new XLWorkbook())
             {
                 wb.Worksheets.Add(dt);
-                using (MemoryStream stream1 = new MemoryStream())
+                using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    wb.SaveAs(stream1);
-                    byte[] bytes = stream1.ToArray();
-                    stream1.Close();
+                    wb.SaveAs(memoryStream);
+                    byte[] bytes = memoryStream.ToArray();
+                    memoryStream.Close();
                     using (System.Net.Mail.MailMessage email = new System.Net.Mail.MailMessage("brightvalereports@gmail.com", strTo))
                     {
                         if (!string.IsNullOrEmpty(strBcc)) { email.Bcc.Add(strBcc); }
